@@ -5,7 +5,7 @@ namespace BLL
 {
     public static class Log
     {
-        public const string FileName = "Backup.log";
+        private const string FileName = "Backup.log";
 
         public static void Msg(string message, bool isError)
         {
