@@ -129,17 +129,24 @@ namespace BLL
 
                         SFTP_PWD = Pass;
                         JSch jsch = new JSch();
+                        jsch.setKnownHosts("known_hosts");
                         Session session = jsch.getSession(User, Host, Port);
                         UserInfo ui = new MyUserInfo();
                         session.setUserInfo(ui);
 
-                        session.connect();
+                        try
+                        {
+                            session.connect();
 
-                        Channel channel = session.openChannel("sftp");
-                        channel.connect();
-                        ChannelSftp sftpChannel = (ChannelSftp)channel;
-                        sftpChannel.put(Common.GetTempDir().Replace(@"\", @"\\") + fileName, RemoteFolder + fileName);
-                        session.disconnect();
+                            Channel channel = session.openChannel("sftp");
+                            channel.connect();
+                            ChannelSftp sftpChannel = (ChannelSftp)channel;
+                            sftpChannel.put(Common.GetTempDir().Replace(@"\", @"\\") + fileName, RemoteFolder + fileName);
+                        }
+                        finally
+                        {
+                            session.disconnect();
+                        }
                     }
 
                     Common.ShowProgress(false);
@@ -163,7 +170,7 @@ namespace BLL
             public String getPassword() { return ClientFTP.SFTP_PWD; }
             public String getPassphrase() { return null; }
             public bool promptPassphrase(string message) { return true; }
-            public bool promptYesNo(string str) { return true; }
+            public bool promptYesNo(string str) { return false; }
             public bool promptPassword(string message) { return true; }
             public void showMessage(string message) { }
         }        

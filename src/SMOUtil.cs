@@ -72,8 +72,9 @@ namespace BLL
                         TableSchema = t.Script();
                         foreach (string strTbl in TableSchema)
                         {
-                            StreamWriter tableWriter = new StreamWriter(string.Format(@"{0}\Tables\{1}.sql", pathSchema, t));                            
-                            tableWriter.Write(strTbl);
+                            StreamWriter tableWriter = new StreamWriter(string.Format(@"{0}\Tables\{1}.sql", pathSchema, t), true);                            
+                            tableWriter.WriteLine(strTbl);
+                            tableWriter.WriteLine("GO");
                             tableWriter.Close();
                         }
                         Log.Msg(string.Format("Script Schema Table {0} success", t), false);
@@ -90,8 +91,9 @@ namespace BLL
                         spSchema = sp.Script();
                         foreach (string strSP in spSchema)
                         {
-                            StreamWriter spWriter = new StreamWriter(string.Format(@"{0}\StoredProcedures\{1}.sql", pathSchema, sp));
-                            spWriter.Write(strSP);
+                            StreamWriter spWriter = new StreamWriter(string.Format(@"{0}\StoredProcedures\{1}.sql", pathSchema, sp), true);
+                            spWriter.WriteLine(strSP);
+                            spWriter.WriteLine("GO");
                             spWriter.Close();
                         }
                          Log.Msg(string.Format("Script Schema Stored Procedure {0} success", sp), false);
@@ -108,8 +110,9 @@ namespace BLL
                         viewSchema = v.Script();
                         foreach (string strView in viewSchema)
                         {
-                            StreamWriter viewWriter = new StreamWriter(string.Format(@"{0}\Views\{1}.sql", pathSchema, v));
-                            viewWriter.Write(strView);
+                            StreamWriter viewWriter = new StreamWriter(string.Format(@"{0}\Views\{1}.sql", pathSchema, v), true);
+                            viewWriter.WriteLine(strView);
+                            viewWriter.WriteLine("GO");
                             viewWriter.Close();
                         }
                         Log.Msg(string.Format("Script Schema View {0} success", v), false);
@@ -126,8 +129,9 @@ namespace BLL
                         udfSchema = udf.Script();
                         foreach (string strUDF in udfSchema)
                         {
-                            StreamWriter udfWriter = new StreamWriter(string.Format(@"{0}\UserDefinedFunctions\{1}.sql", pathSchema, udf));
-                            udfWriter.Write(strUDF);
+                            StreamWriter udfWriter = new StreamWriter(string.Format(@"{0}\UserDefinedFunctions\{1}.sql", pathSchema, udf), true);
+                            udfWriter.WriteLine(strUDF);
+                            udfWriter.WriteLine("GO");
                             udfWriter.Close();
                         }
                         Log.Msg(string.Format("Script Schema User Defined Function {0} success", udf), false);

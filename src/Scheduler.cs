@@ -33,7 +33,7 @@ namespace BLL
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.ToString(), true);
+                Log.Msg(ex.ToString(), true);
             }
         }
 
@@ -49,7 +49,7 @@ namespace BLL
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.ToString(), true);
+                Log.Msg(ex.ToString(), true);
             }
         }
     }

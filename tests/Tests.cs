@@ -50,7 +50,10 @@ namespace Tests
                 Server("127.0.0.1", 2990, "ftptest", "ftps", true, false),
                 Server("127.0.0.1", 2121, "ftptest", "ftp", false, false),
                 Server("localhost", 2990, "ftptest", "ftps", true, false),
-                Server("127.0.0.1", 2222, "ftptest", "sftp", false, true)).Save("FTPServers.xml");
+                // so is the SFTP host key in known_hosts
+                Server("127.0.0.1", 2222, "ftptest", "sftp", false, true),
+                Server("localhost", 2222, "ftptest", "sftp", false, true)).Save("FTPServers.xml");
+            File.WriteAllText("known_hosts", "[localhost]:2222 " + File.ReadAllText("/var/lib/backup-test/ssh_host_key.pub"));
             foreach (string remoteFolder in remoteFolders)
             {
                 File.Delete(remoteArchive(remoteFolder));
@@ -64,6 +67,7 @@ namespace Tests
 
             Assert.Contains("ERROR FTP server 127.0.0.1 file TestDB failed", output);
             Assert.Contains("530", output);
+            Assert.Contains("Host key could not be verified", output);
             Assert.Equal(3, output.Split(new[] { "file TestDB end" }, StringSplitOptions.None).Length - 1);
             foreach (string remoteFolder in remoteFolders)
             {
