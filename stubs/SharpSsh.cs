@@ -65,6 +65,7 @@ namespace Tamir.SharpSsh.jsch
         private bool IsKnownHost(byte[] hostKey)
         {
             string name = port == 22 ? host : string.Format("[{0}]:{1}", host, port);
+            string key = Convert.ToBase64String(hostKey);
             if (knownHosts == null || File.Exists(knownHosts) == false)
             {
                 return false;
@@ -72,7 +73,7 @@ namespace Tamir.SharpSsh.jsch
             foreach (string line in File.ReadAllLines(knownHosts))
             {
                 string[] fields = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (fields.Length >= 3 && fields[2] == Convert.ToBase64String(hostKey) && Array.Exists(fields[0].Split(','), pattern => IsHostName(pattern, name)))
+                if (fields.Length >= 3 && fields[2] == key && Array.Exists(fields[0].Split(','), pattern => IsHostName(pattern, name)))
                 {
                     return true;
                 }
