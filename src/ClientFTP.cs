@@ -103,7 +103,7 @@ namespace BLL
                                     Port = 990;
                                 }
                                                                 
-                                Client.Connect(Host, Port, new NetworkCredential(User, Pass), ESSLSupportMode.ControlAndDataChannelsRequired, ValidateTestServerCertificate, new X509Certificate(), 0, 0, 0, Common.GetFTPTimeOut(), true, EDataConnectionMode.Passive);                                 
+                                Client.Connect(Host, Port, new NetworkCredential(User, Pass), ESSLSupportMode.ControlAndDataChannelsRequired, ValidateServerCertificate, new X509Certificate(), 0, 0, 0, Common.GetFTPTimeOut(), true, EDataConnectionMode.Passive);                                 
                             }
                             else
                             {
@@ -112,7 +112,7 @@ namespace BLL
                                     Port = 21;
                                 }                                
                                                                
-                                Client.Connect(Host, Port, new NetworkCredential(User, Pass), (ESSLSupportMode)9, ValidateTestServerCertificate, new X509Certificate(), 0, 0, 0, Common.GetFTPTimeOut(), true, EDataConnectionMode.Passive);
+                                Client.Connect(Host, Port, new NetworkCredential(User, Pass), (ESSLSupportMode)9, ValidateServerCertificate, new X509Certificate(), 0, 0, 0, Common.GetFTPTimeOut(), true, EDataConnectionMode.Passive);
                             }                            
                           
                             Client.PutFile(Common.GetTempDir().Replace(@"\", @"\\") + fileName, RemoteFolder + fileName);
@@ -160,7 +160,7 @@ namespace BLL
             }
         }
 
-        private static bool ValidateTestServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        private static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             return sslPolicyErrors == SslPolicyErrors.None;
         }
