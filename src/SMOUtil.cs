@@ -181,13 +181,13 @@ namespace BLL
             }
         }
 
-        private static void CreateTempDir(string DBName, string DBObject)
+        private static void CreateTempDir(string path, string DBObject)
         {
-            if (Directory.Exists(DBName + @"\" + DBObject + @"\") == false)
+            if (Directory.Exists(path + @"\" + DBObject + @"\") == false)
             {
                 try
                 {
-                    Directory.CreateDirectory(DBName + @"\" + DBObject + @"\");
+                    Directory.CreateDirectory(path + @"\" + DBObject + @"\");
                 }
                 catch (Exception ex)
                 {
