@@ -18,11 +18,7 @@ namespace BLL
 
         public static void PutFiles()
         {
-            DataTable tableDBName;
-
-            tableDBName = Common.GetDBNames();
-            
-            using (tableDBName)
+            using (DataTable tableDBName = Common.GetDBNames())
             {
                 foreach (DataRow rowDBName in tableDBName.Rows)
                 {

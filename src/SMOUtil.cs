@@ -19,11 +19,7 @@ namespace BLL
     {
         public static void ScriptDBs()
         {
-            DataTable tableDB;
-
-            tableDB = Common.GetDBNames();
-
-            using (tableDB)
+            using (DataTable tableDB = Common.GetDBNames())
             {
                 foreach (DataRow rowDB in tableDB.Rows)
                 {
@@ -34,11 +30,7 @@ namespace BLL
 
         public static void ScriptTableData()
         {
-            DataTable tableDB;
-
-            tableDB = Common.GetDBNames();
-
-            using (tableDB)
+            using (DataTable tableDB = Common.GetDBNames())
             {
                 foreach (DataRow rowDB in tableDB.Rows)
                 {
